@@ -94,7 +94,9 @@ namespace CSHARP_HELPER
         /// Resolves ".ext" under HKEY_CLASSES_ROOT to the class key named by its default value,
         /// e.g. "txt" becomes ".txt" and then the key that value names. When the extension key is
         /// missing and createifmissing is true, it creates ".ext" pointing at
-        /// ".ext_extension_handler" and returns that class key. Any exception gives null.
+        /// ".ext_extension_handler" and returns that class key. With createifmissing the class key
+        /// is opened writable, so SetExtensionCommand can create its shell subkey. Any exception
+        /// gives null.
         /// </summary>
         private RegistryKey GetExtensionKey(string extension, bool createifmissing = true)
         {
@@ -118,7 +120,7 @@ namespace CSHARP_HELPER
                             return Registry.ClassesRoot.CreateSubKey(extension + "_extension_handler", RegistryKeyPermissionCheck.ReadWriteSubTree);
                         }
                         else
-                            return Registry.ClassesRoot.OpenSubKey(extension + "_extension_handler");
+                            return Registry.ClassesRoot.OpenSubKey(extension + "_extension_handler", true);
                     }
                     else
                         return null;
@@ -129,7 +131,7 @@ namespace CSHARP_HELPER
 
                     //now read extension key app association
 
-                    return Registry.ClassesRoot.OpenSubKey((string)_FileExtKey.GetValue(""));
+                    return Registry.ClassesRoot.OpenSubKey((string)_FileExtKey.GetValue(""), createifmissing);
                 }
             }
             catch

@@ -85,6 +85,7 @@ namespace LAB_EXCEL_FILLER
         public MainWindow()
         {
             InitializeComponent();
+            timer.Tick += timer_Tick;
         }
 
         /// <summary>
@@ -188,9 +189,6 @@ namespace LAB_EXCEL_FILLER
                 if (!timer.IsEnabled) // can have been enabled in the previous call
                 {
                     timer.Interval = new TimeSpan(0, 0, 0, 1);
-                    // The handler is subscribed on every start, so after several "..." runs each
-                    // tick appends several dots.
-                    timer.Tick += timer_Tick;
                     timer.Start();
                 }
             }
@@ -221,10 +219,9 @@ namespace LAB_EXCEL_FILLER
                     Log(s.Name, _DEBUG_LEVEL.DEBUG);
                 }
 
-                excel_type = _EXCEL_TYPE.plain_excel;
-                // Any single-sheet workbook counts as plain. A multi-sheet workbook counts as
-                // plain too, unless it has both FAM and HEX, because plain is the default set on
-                // the line above.
+                excel_type = _EXCEL_TYPE.unknown;
+                // A single-sheet workbook is plain, one with both FAM and HEX has results; any
+                // other stays unknown and is refused.
                 if (worksheetnames.Count == 1) excel_type = _EXCEL_TYPE.plain_excel;
                 else
                 {
@@ -275,9 +272,7 @@ namespace LAB_EXCEL_FILLER
 
         public string GetCellValue(Microsoft.Office.Interop.Excel.Worksheet sheet, int row, int column)
         {
-            // This reads from the excelWorkSheet field, not from the sheet argument, so the caller
-            // has to point the field at the sheet being read.
-            object o = ((Microsoft.Office.Interop.Excel.Range)excelWorkSheet.Cells[row, column]).Value;
+            object o = ((Microsoft.Office.Interop.Excel.Range)sheet.Cells[row, column]).Value;
 
             if (o == null) return "";
             return o.ToString();
@@ -285,7 +280,7 @@ namespace LAB_EXCEL_FILLER
 
         public void SetCellValue(Microsoft.Office.Interop.Excel.Worksheet sheet, int row, int column, string value)
         {
-            ((Microsoft.Office.Interop.Excel.Range)excelWorkSheet.Cells[row, column]).Value = value;
+            ((Microsoft.Office.Interop.Excel.Range)sheet.Cells[row, column]).Value = value;
         }
 
         public bool FindSampleNumbers(Microsoft.Office.Interop.Excel.Worksheet excelWorkSheet)
@@ -507,11 +502,10 @@ namespace LAB_EXCEL_FILLER
 
                             foreach (int r in cislo_vzorku.Keys)
                             {
-                                // The database number is upper-cased before the compare, but the
-                                // sheet value is not, so a lower-case letter in the sheet never
-                                // matches. The first matching row takes the result, so a sample
-                                // number repeated in the sheet fills only one of its rows.
-                                if (cislo_vzorku[r].cislo == reader["Cislo"].ToString().ToUpper())
+                                // Both numbers are upper-cased, as SQL Server's comparison
+                                // ignores case. The first matching row takes the result, so a
+                                // sample number repeated in the sheet fills only one of its rows.
+                                if (cislo_vzorku[r].cislo.ToUpper() == reader["Cislo"].ToString().ToUpper())
                                 {
 
                                     cislo_vzorku[r] = new _sql_info_struct()
