@@ -88,16 +88,13 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Range
     {
-        enum counted { cells, rows, columns }
+        internal enum counted { cells, rows, columns }
 
         readonly Worksheet sheet;
         readonly int row1, column1, row2, column2;
         readonly counted by;
 
-        internal Range(Worksheet sheet, int row1, int column1, int row2, int column2)
-            : this(sheet, row1, column1, row2, column2, counted.cells) { }
-
-        Range(Worksheet sheet, int row1, int column1, int row2, int column2, counted by)
+        internal Range(Worksheet sheet, int row1, int column1, int row2, int column2, counted by = counted.cells)
         {
             this.sheet = sheet;
             this.row1 = row1; this.column1 = column1; this.row2 = row2; this.column2 = column2;
