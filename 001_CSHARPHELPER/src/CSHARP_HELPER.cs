@@ -113,6 +113,7 @@ namespace CSHARP_HELPER
                     {
                         RegistryKey _ext = Registry.ClassesRoot.CreateSubKey(extension, RegistryKeyPermissionCheck.ReadWriteSubTree);
                         _ext.SetValue("", extension + "_extension_handler");
+                        _ext.Close();
 
                         if (Registry.ClassesRoot.OpenSubKey(extension + "_extension_handler") == null)
                         {
@@ -131,7 +132,9 @@ namespace CSHARP_HELPER
 
                     //now read extension key app association
 
-                    return Registry.ClassesRoot.OpenSubKey((string)_FileExtKey.GetValue(""), createifmissing);
+                    string class_name = (string)_FileExtKey.GetValue("");
+                    _FileExtKey.Close();
+                    return Registry.ClassesRoot.OpenSubKey(class_name, createifmissing);
                 }
             }
             catch

@@ -806,6 +806,8 @@ namespace LAB_EXCEL_FILLER
                     File.Delete(processed_file);
 
                 File.Copy(excel_file_name, processed_file);
+                // The copy keeps the source's creation time, as OpenExcelFile takes the year from it.
+                File.SetCreationTime(processed_file, File.GetCreationTime(excel_file_name));
                 excel_file_name = processed_file;
 
 
@@ -877,8 +879,16 @@ namespace LAB_EXCEL_FILLER
                 ProcessStartInfo runElevated = new ProcessStartInfo(own_path);
                 runElevated.Verb = "runas";
 
-                Process.Start(runElevated);
-                App.Current.Shutdown();
+                // Cancelling the elevation prompt throws; the window then stays open.
+                try
+                {
+                    Process.Start(runElevated);
+                    App.Current.Shutdown();
+                }
+                catch (Exception ex)
+                {
+                    ShowError(ex.Message);
+                }
             }
             else
             {
