@@ -2,9 +2,6 @@ using System;
 
 using Microsoft.Win32;
 
-
-using System.Resources;
-
 namespace CSHARP_HELPER
 {
     //=========================================================

@@ -313,7 +313,7 @@ namespace LAB_EXCEL_FILLER
                     // get written, just left blank.
                     if (cislo == "") cislo = "0";
                     cislo_vzorku[r] = new _sql_info_struct() { cislo = cislo, lekar = "", pacient = "", ICP = "", Mesto = "", Odbornost = "", RC = "" };
-                    Log("row: " + r.ToString() + "    cislo:" + cislo.ToString(), _DEBUG_LEVEL.DEBUG);
+                    Log("row: " + r.ToString() + "    cislo:" + cislo, _DEBUG_LEVEL.DEBUG);
                 }
 
                 // Row keys are unique and every row in the range is added, so Count is rows - 1
@@ -329,7 +329,7 @@ namespace LAB_EXCEL_FILLER
                     string cislo = GetCellValue(excelWorkSheet, r, 1).Trim();
                     if (cislo == "") cislo = "0";
                     cislo_vzorku[r] = new _sql_info_struct() { cislo = cislo, lekar = "", pacient = "", ICP = "", Mesto = "", Odbornost = "", RC = "" };
-                    Log("row: " + r.ToString() + "    cislo:" + cislo.ToString(), _DEBUG_LEVEL.DEBUG);
+                    Log("row: " + r.ToString() + "    cislo:" + cislo, _DEBUG_LEVEL.DEBUG);
                 }
 
                 if (cislo_vzorku.Count < rows - 10) return false;
@@ -376,10 +376,10 @@ namespace LAB_EXCEL_FILLER
                 ((Microsoft.Office.Interop.Excel.Range)sheet.Cells[1, 13]).ColumnWidth = 41;
                 ((Microsoft.Office.Interop.Excel.Range)sheet.Cells[1, 14]).ColumnWidth = 77;
 
-                ((Microsoft.Office.Interop.Excel.Range)sheet.Range[sheet.Cells[2, 13], sheet.Cells[rows, 14]]).WrapText = true;
-                ((Microsoft.Office.Interop.Excel.Range)sheet.Range[sheet.Cells[2, 13], sheet.Cells[rows, 14]]).Rows.AutoFit();
+                sheet.Range[sheet.Cells[2, 13], sheet.Cells[rows, 14]].WrapText = true;
+                sheet.Range[sheet.Cells[2, 13], sheet.Cells[rows, 14]].Rows.AutoFit();
 
-                ((Microsoft.Office.Interop.Excel.Range)sheet.Range[sheet.Cells[1, 15], sheet.Cells[rows, 19]]).Columns.AutoFit();
+                sheet.Range[sheet.Cells[1, 15], sheet.Cells[rows, 19]].Columns.AutoFit();
 
                 for (int r = 2; r <= rows; r++)
                 {
@@ -395,20 +395,20 @@ namespace LAB_EXCEL_FILLER
             {
 
                 sheet.PageSetup.Orientation = Microsoft.Office.Interop.Excel.XlPageOrientation.xlLandscape;
-                sheet.PageSetup.PrintArea = "A1:" + "D" + rows.ToString();
+                sheet.PageSetup.PrintArea = "A1:D" + rows.ToString();
 
                 ((Microsoft.Office.Interop.Excel.Range)excelWorkSheet.Cells[1, 2]).ColumnWidth = 12;
                 ((Microsoft.Office.Interop.Excel.Range)excelWorkSheet.Cells[1, 3]).ColumnWidth = 36;
                 ((Microsoft.Office.Interop.Excel.Range)excelWorkSheet.Cells[1, 4]).ColumnWidth = 63;
 
-                ((Microsoft.Office.Interop.Excel.Range)excelWorkSheet.Range[sheet.Cells[1, 1], sheet.Cells[rows, 9]]).VerticalAlignment = 
+                excelWorkSheet.Range[sheet.Cells[1, 1], sheet.Cells[rows, 9]].VerticalAlignment = 
                         Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
-                ((Microsoft.Office.Interop.Excel.Range)sheet.Range[sheet.Cells[1, 5], sheet.Cells[rows, 9]]).HorizontalAlignment = Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
+                sheet.Range[sheet.Cells[1, 5], sheet.Cells[rows, 9]].HorizontalAlignment = Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
 
-                ((Microsoft.Office.Interop.Excel.Range)sheet.Range[sheet.Cells[1, 3], sheet.Cells[rows, 9]]).Font.Size = 8;
-                ((Microsoft.Office.Interop.Excel.Range)sheet.Range[sheet.Cells[1, 3], sheet.Cells[rows, 4]]).WrapText = true;
-                ((Microsoft.Office.Interop.Excel.Range)sheet.Range[sheet.Cells[1, 3], sheet.Cells[rows, 4]]).Rows.AutoFit();
-                ((Microsoft.Office.Interop.Excel.Range)sheet.Range[sheet.Cells[1, 5], sheet.Cells[rows, 9]]).Columns.AutoFit();
+                sheet.Range[sheet.Cells[1, 3], sheet.Cells[rows, 9]].Font.Size = 8;
+                sheet.Range[sheet.Cells[1, 3], sheet.Cells[rows, 4]].WrapText = true;
+                sheet.Range[sheet.Cells[1, 3], sheet.Cells[rows, 4]].Rows.AutoFit();
+                sheet.Range[sheet.Cells[1, 5], sheet.Cells[rows, 9]].Columns.AutoFit();
 
                 for (int r = 1; r <= rows; r++)
                 {
@@ -679,8 +679,7 @@ namespace LAB_EXCEL_FILLER
                 string own_path = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
 
                 // zkontrolovat jestli je stejný jako cmd
-                List<string> exec_parameters = new List<string>();
-                exec_parameters = ParseOpts(cmd ?? "");
+                List<string> exec_parameters = ParseOpts(cmd ?? "");
 
                 // If the registered command points at another path, the entry is rewritten for
                 // this executable. A third token is kept.
